@@ -1,0 +1,10 @@
+using System;
+
+namespace Microsoft.CodeAnalysis
+{
+    /// <summary>
+    /// Indicates that the specified declaration should be hidden from the user.
+    /// </summary>
+    internal sealed class EmbeddedAttribute : Attribute
+    { }
+}

@@ -1,0 +1,17 @@
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>
+    /// Defined locally so the compiler can mark the module with its ref safety rules on this
+    /// framework.
+    /// </summary>
+    [System.AttributeUsage(System.AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+    internal sealed class RefSafetyRulesAttribute : System.Attribute
+    {
+        public readonly int Version;
+
+        public RefSafetyRulesAttribute(int version)
+        {
+            this.Version = version;
+        }
+    }
+}

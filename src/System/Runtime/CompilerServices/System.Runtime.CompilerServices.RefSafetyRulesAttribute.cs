@@ -1,0 +1,29 @@
+using System;
+
+namespace System.Runtime.CompilerServices
+{
+    //
+    // Summary:
+    //     Indicates the language version with which the source code was compiled.
+    [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+    internal sealed class RefSafetyRulesAttribute : Attribute
+    {
+        /// <summary>
+        /// Holds the value passed to the constructor; the attribute applies only to a module, once.
+        /// </summary>
+        public readonly int Version;
+
+        //
+        // Summary:
+        //     Initializes a new instance of the System.Runtime.CompilerServices.RefSafetyRulesAttribute
+        //     class.
+        //
+        // Parameters:
+        //   version:
+        //     The language version.
+        public RefSafetyRulesAttribute(int version)
+        {
+            Version = version;
+        }
+    }
+}
