@@ -160,7 +160,7 @@ namespace RepoLateJoin.Core
                 L("Let this mod set the room's max player count. Off = leave it to the game or other mods.",
                     "이 모드가 방의 최대 인원을 정합니다. 끄면 게임이나 다른 모드의 설정을 따릅니다.",
                     "このMODで部屋の最大人数を設定します。オフにするとゲームや他のMODの設定に従います。"),
-                Old(LateJoin, new[] { "MaxPlayersEnabled", "최대 인원 설정 사용", "最大人数の設定を使用" }));
+                before: Old(LateJoin, new[] { "MaxPlayersEnabled", "최대 인원 설정 사용", "最大人数の設定を使用" }));
             MaxPlayers = Bind(MorePlayer, L("Max Players", "최대 인원", "最大人数"), 6,
                 L("The room's max player count while Enabled is on (1-20). Applied live. Host only.",
                     "'인원 설정 사용'이 켜져 있을 때 방의 최대 인원입니다(1~20). 즉시 적용, 호스트에서만 동작합니다.",
@@ -174,17 +174,17 @@ namespace RepoLateJoin.Core
                 L("Other players' requests to teleport objects (items, valuables, carts, monsters...) are always blocked. With this on, a player who sends one is also kicked. Host only.",
                     "다른 플레이어가 오브젝트(아이템, 전리품, 카트, 몬스터 등)를 텔레포트시키는 요청은 항상 차단됩니다. 켜면 그 요청을 보낸 플레이어를 추방까지 합니다. 호스트에서만 동작합니다.",
                     "他のプレイヤーによるオブジェクト（アイテム、貴重品、カート、モンスターなど）のテレポート要求は常に阻止されます。オンにすると、要求を送ったプレイヤーをキックもします。ホストのみ。"),
-                Old(OldAntiTeleport, new[] { "Auto Kick", "자동 추방", "自動キック" }));
+                before: Old(OldAntiTeleport, new[] { "Auto Kick", "자동 추방", "自動キック" }));
             ReturnLeaverItems = Bind(AntiCheat, L("Return Leaver Items", "나간 플레이어 아이템 회수", "退出者のアイテムを回収"), true,
                 L("Items left in the inventory slots of a player who leaves (or whose game closes) would stay invisible until the level ends. With this on they are dropped in the truck. Not in the shop. Host only.",
                     "인벤토리 슬롯에 아이템을 넣은 채 플레이어가 나가면(강제 종료 포함) 그 아이템은 레벨이 끝날 때까지 보이지 않게 남습니다. 켜면 트럭에 떨어뜨립니다. 상점 제외. 호스트에서만 동작합니다.",
                     "インベントリのスロットにアイテムを入れたままプレイヤーが退出すると（強制終了を含む）、そのアイテムはレベル終了まで見えないまま残ります。オンにするとトラックに落とします。ショップを除く。ホストのみ。"),
-                Old(OldAntiTeleport, new[] { "Item Protection", "아이템 보호", "アイテム保護" }));
+                before: Old(OldAntiTeleport, new[] { "Item Protection", "아이템 보호", "アイテム保護" }));
             RescueCarts = Bind(AntiCheat, L("Rescue Carts", "카트 파괴 방지", "カート破壊防止"), true,
                 L("A cart (pocket cart included), or a vehicle you ride (Hauler, Scout...), that would be destroyed or lost - by an extraction point, a pit or water, a fall out of the map - is sent back to the truck instead. Not in the shop, where putting one in the extraction point buys it. Host only.",
                     "추출구, 구덩이·물, 맵 밖 추락 등으로 부서지거나 잃어버릴 카트(포켓 카트 포함)와 타는 탈것(하울러, 스카웃 등)을 트럭으로 되돌립니다. 상점 제외(상점 추출구에 넣는 것이 구매). 호스트에서만 동작합니다.",
                     "抽出口、穴や水、マップ外への落下などで壊れたり失われたりするカート（ポケットカートを含む）と乗り物（ハウラー、スカウトなど）を、トラックへ戻します。ショップを除く（ショップの抽出口に入れるのが購入のため）。ホストのみ。"),
-                Old(OldAntiTeleport, new[] { "Cart Protection", "카트 보호", "カート保護" }));
+                before: Old(OldAntiTeleport, new[] { "Cart Protection", "카트 보호", "カート保護" }));
             Forget(Old(AntiCheat, new[] { "Blocked Steam IDs", "차단할 Steam ID", "ブロックするSteam ID" }));
         }
 
@@ -245,10 +245,10 @@ namespace RepoLateJoin.Core
         /// <summary>"[LateJoin vX.Y]" from the plugin's version, for tagging rooms.</summary>
         internal static string RoomPrefix()
         {
-            string[] parts = PluginInfo.Version.Split('.');
+            string[] parts = Plugin.Version.Split('.');
             // Keeps major and minor: "1.4.2" gives "[LateJoin v1.4]"; a version with no dot is
             // shown whole.
-            string shown = parts.Length > 1 ? parts[0] + "." + parts[1] : PluginInfo.Version;
+            string shown = parts.Length > 1 ? parts[0] + "." + parts[1] : Plugin.Version;
             return "[LateJoin v" + shown + "]";
         }
     }

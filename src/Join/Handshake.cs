@@ -16,6 +16,8 @@ namespace RepoLateJoin.Join
         /// </summary>
         private const byte Event = 173;
         private const string Tag = "RepoLateJoin";
+        /// <summary>The room property naming the scene the room is in; LobbyGate writes it.</summary>
+        internal const string SceneKey = "curScn";
         /// <summary>
         /// Seconds of unscaled time, so a paused or slowed game still counts toward the timeout.
         /// </summary>

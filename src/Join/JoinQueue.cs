@@ -261,7 +261,7 @@ namespace RepoLateJoin.Join
                 if (Time.unscaledTime >= nextVouch)
                 {
                     nextVouch = Time.unscaledTime + RevouchInterval;
-                    int again = Vouch.ForOthers(player, includeValues: false);
+                    int again = Vouch.ForOthers(player, full: false);
                     Log.Debug($"Still loading; vouched again for {again} player(s) to {Name(player)}.");
                 }
                 yield return new WaitForSeconds(0.5f);

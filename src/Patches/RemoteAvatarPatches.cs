@@ -9,6 +9,7 @@ using RepoLateJoin.Client;
 using RepoLateJoin.Core;
 using RepoLateJoin.Guard;
 using RepoLateJoin.Join;
+using RepoLateJoin.Lobby;
 using RepoLateJoin.Menu;
 using Steamworks;
 

@@ -4,7 +4,7 @@ namespace Microsoft.CodeAnalysis
     /// Declared here because the compiler refers to this attribute by name and the target framework
     /// does not define it.
     /// </summary>
-    internal sealed class EmbeddedAttribute : System.Attribute
+    internal sealed partial class EmbeddedAttribute : System.Attribute
     {
     }
 }

@@ -5,6 +5,6 @@ namespace Microsoft.CodeAnalysis
     /// <summary>
     /// Indicates that the specified declaration should be hidden from the user.
     /// </summary>
-    internal sealed class EmbeddedAttribute : Attribute
+    internal sealed partial class EmbeddedAttribute : Attribute
     { }
 }

@@ -23,7 +23,7 @@ namespace RepoLateJoin.Patches.Late
             // Any failure is only logged, so the connect still goes ahead.
             try
             {
-                var tag = ModConfig.RoomNamePrefix?.Value?.Trim();
+                var tag = ModConfig.RoomPrefix();
                 // Does nothing when the mod is off, the tag is blank after trimming, or either
                 // singleton is missing.
                 if (!ModConfig.On || string.IsNullOrEmpty(tag)

@@ -5,13 +5,7 @@ namespace System.Runtime.CompilerServices
     /// framework.
     /// </summary>
     [System.AttributeUsage(System.AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
-    internal sealed class RefSafetyRulesAttribute : System.Attribute
+    internal sealed partial class RefSafetyRulesAttribute : System.Attribute
     {
-        public readonly int Version;
-
-        public RefSafetyRulesAttribute(int version)
-        {
-            this.Version = version;
-        }
     }
 }

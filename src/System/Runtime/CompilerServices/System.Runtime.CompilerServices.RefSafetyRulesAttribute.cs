@@ -5,8 +5,7 @@ namespace System.Runtime.CompilerServices
     //
     // Summary:
     //     Indicates the language version with which the source code was compiled.
-    [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
-    internal sealed class RefSafetyRulesAttribute : Attribute
+    internal sealed partial class RefSafetyRulesAttribute : Attribute
     {
         /// <summary>
         /// Holds the value passed to the constructor; the attribute applies only to a module, once.
