@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using BepInEx.Logging;
+using HarmonyLib;
+using Xunit;
+
+namespace RepoLateJoin.Tests;
+
+public class LoadTests : PluginTest
+{
+    [Fact]
+    public void EveryPatchGroupIsAppliedAndNoMemberIsMissing()
+    {
+        foreach (Type type in typeof(Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
+            RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+
+        var log = ManualLogSource.Lines;
+        Assert.DoesNotContain(log, l => l.Contains("could not be applied") || l.Contains("is missing on this game version"));
+        Assert.Contains(log.Take(LoadLogEnd), l => l.Contains("RepoLateJoin 2.8.0 loaded. Late join on"));
+
+        var groups = typeof(Plugin).Assembly.GetTypes()
+            .Where(t => (t.Namespace == "RepoLateJoin.Patches" || t.Namespace == "RepoLateJoin.Patches.Late")
+                        && t.GetCustomAttributes(typeof(HarmonyPatch), true).Length > 0)
+            .ToList();
+        var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+            .SelectMany(p => p.Prefixes.Concat(p.Postfixes).Concat(p.Finalizers).Concat(p.Transpilers))
+            .Where(p => p.owner == RepoLateJoin.Plugin.Guid)
+            .Select(p => p.PatchMethod.DeclaringType)
+            .ToHashSet();
+        Assert.True(groups.Count > 60);
+        Assert.Empty(groups.Where(g => !applied.Contains(g)).Select(g => g.Name));
+    }
+}
