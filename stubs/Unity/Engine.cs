@@ -85,9 +85,9 @@ namespace UnityEngine
         {
             Time.frames++;
             foreach (var b in Live())
-                if (b.live && !b.started) { b.started = true; Messages.Send(b, "Start"); }
+                if (b.live && !b.startRan) { b.startRan = true; Messages.Send(b, "Start"); }
             foreach (var b in Live())
-                if (b.live && b.started) Messages.Send(b, "Update");
+                if (b.live && b.startRan) Messages.Send(b, "Update");
             foreach (var c in coroutines.ToList())
                 if (c.Ready) c.Step();
             coroutines.RemoveAll(c => c.done);

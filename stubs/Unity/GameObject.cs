@@ -141,7 +141,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        internal bool enabledSelf = true, awoken, started, live;
+        internal bool enabledSelf = true, awoken, startRan, live;
 
         public bool enabled
         {
