@@ -53,7 +53,9 @@ public abstract class PluginTest
         Calls.Made.Clear();
         SceneManager_Reset();
         foreach (var pair in Defaults) pair.Key.BoxedValue = pair.Value;
+        Join.JoinQueue.Runner.StopAllCoroutines();
         Join.JoinQueue.Reset();
+        Join.LevelStateSync.Clear();
         _mark = ManualLogSource.Lines.Count;
     }
 

@@ -31,6 +31,11 @@ public class LevelGenerator : MonoBehaviour
             throw new MissingFieldException(nameof(RunManager), "singleplayerPool");
     }
 
+    // Only the master client's message is acted on (the plug-in passes the master as sender for that reason).
     [PunRPC]
-    public void NavMeshSetupRPC(PhotonMessageInfo _info = default) => Calls.Add("LevelGenerator.NavMeshSetupRPC");
+    public void NavMeshSetupRPC(PhotonMessageInfo _info = default)
+    {
+        if (SemiFunc.IsMultiplayer() && _info.Sender != PhotonNetwork.MasterClient) return;
+        Calls.Add("LevelGenerator.NavMeshSetupRPC");
+    }
 }

@@ -232,9 +232,13 @@ namespace Photon.Pun
         {
             if (rpcData == null || !(rpcData[(byte)0] is int viewId)) return;
             PhotonView view = PhotonView.Find(viewId);
-            if (view == null) return;
-
             string name = rpcData[(byte)3] as string;
+            if (view == null)
+            {
+                Debug.LogWarning("Received RPC \"" + name + "\" for view " + viewId + ", which does not exist here. Ignored.");
+                return;
+            }
+
             if (rpcData.ContainsKey((byte)5))
             {
                 int index = (short)rpcData[(byte)5];

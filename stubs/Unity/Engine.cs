@@ -91,8 +91,14 @@ namespace UnityEngine
             foreach (var c in coroutines.ToList())
                 if (c.Ready) c.Step();
             coroutines.RemoveAll(c => c.done);
+            GuiPass(EventType.Repaint);
+        }
+
+        // One OnGUI pass over the live behaviours with the given event; each frame runs the Repaint one.
+        public static void GuiPass(EventType type)
+        {
             GUI.Drawn.Clear();
-            Event.current = new Event { type = EventType.Repaint };
+            Event.current = new Event { type = type };
             foreach (var b in Live())
                 if (b.live) Messages.Send(b, "OnGUI");
         }

@@ -24,7 +24,7 @@ namespace RepoLateJoin.Patches.Late
             try
             {
                 var tag = ModConfig.RoomPrefix();
-                // Does nothing when the mod is off, the tag is blank after trimming, or either
+                // Does nothing when the mod is off, the tag is blank, or either
                 // singleton is missing.
                 if (!ModConfig.On || string.IsNullOrEmpty(tag)
                     || DataDirector.instance == null || GameManager.instance == null)
