@@ -68,19 +68,14 @@ namespace Photon.Pun
 
     public struct PhotonMessageInfo
     {
-        private readonly int timeInt;
         public readonly Player Sender;
         public readonly PhotonView photonView;
 
         public PhotonMessageInfo(Player player, int timestamp, PhotonView view)
         {
             Sender = player;
-            timeInt = timestamp;
             photonView = view;
         }
-
-        public int SentServerTimestamp => timeInt;
-        public double SentServerTime => (uint)timeInt / 1000.0;
     }
 
     [AttributeUsage(AttributeTargets.Method)]

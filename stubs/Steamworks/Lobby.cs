@@ -13,7 +13,6 @@ namespace Steamworks.Data
         public SteamId Id { get; }
 
         public IEnumerable<Friend> Members => Get().Members;
-        public int MemberCount => Get().Members.Count;
 
         // Stand-in only: the members (tests add and remove them), and what the Set calls left.
         public List<Friend> MemberList => Get().Members;
@@ -23,8 +22,6 @@ namespace Steamworks.Data
         public bool SetJoinable(bool b) { Get().Joinable = b; return true; }
         public bool SetPublic() => SetVisibility("Public");
         public bool SetPrivate() => SetVisibility("Private");
-        public bool SetFriendsOnly() => SetVisibility("FriendsOnly");
-        public bool SetInvisible() => SetVisibility("Invisible");
 
         private bool SetVisibility(string visibility) { Get().Visibility = visibility; return true; }
 

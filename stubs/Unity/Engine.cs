@@ -12,7 +12,6 @@ namespace UnityEngine
 
         public static float time => (float)now;
         public static float unscaledTime => (float)now;
-        public static float deltaTime => Loop.FrameTime;
         public static int frameCount => (int)frames;
     }
 

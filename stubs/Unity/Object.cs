@@ -30,7 +30,6 @@ namespace UnityEngine
         }
 
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
 
         static bool Alive(Object o) => !(o is null) && !o.destroyed;
         public static implicit operator bool(Object o) => Alive(o);
