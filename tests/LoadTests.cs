@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
 using Xunit;
@@ -30,5 +32,17 @@ public class LoadTests : PluginTest
             .ToHashSet();
         Assert.True(groups.Count > 60);
         Assert.Empty(groups.Where(g => !applied.Contains(g)).Select(g => g.Name));
+    }
+
+    [Fact]
+    public void SupersededModsAreNamedOnce()
+    {
+        string[] guids = { "alder.latejoin", "com.tamsin.anti_Item_teleport" };
+        foreach (string guid in guids) Chainloader.PluginInfos[guid] = null;
+        try { typeof(Plugin).GetMethod("WarnAboutSupersededMods", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Plugin, null); }
+        finally { foreach (string guid in guids) Chainloader.PluginInfos.Remove(guid); }
+        Assert.Equal(new[] { "[Warning:RepoLateJoin] RepoLateJoin already contains the features of: LateJoin (Alder Labs), " +
+                             "AntiItemTeleport (tamsin). Remove them - running both leaves two mods fighting over the same lobby state." },
+                     Logged);
     }
 }
