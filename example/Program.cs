@@ -12,6 +12,7 @@ using UnityEngine;
 
 string configFolder = Path.Combine(Path.GetTempPath(), "RepoLateJoin.Example");
 Directory.CreateDirectory(configFolder);
+File.WriteAllText(Path.Combine(configFolder, "repolatejoin.unified.cfg"), "[LateJoin]\nDebugLogging = true\n");
 Chainloader.LoadPlugin(typeof(RepoLateJoin.Plugin), configFolder);
 
 T Add<T>(string name, int viewId = 0, int owner = 1) where T : Component
