@@ -76,9 +76,10 @@ public class GuardTests : PluginTest
         Assert.Equal(1, Ran("NetworkManager.KickPlayer"));
 
         PhotonNetwork.PhotonServerSettings.RpcList.Add("SetPositionRPC");
-        PhotonNetwork.ExecuteRpc(new Hashtable { { (byte)0, 110 }, { (byte)5, (short)0 }, { (byte)4, new object[] { Far, Quaternion.identity } } }, cheater);
+        PhotonNetwork.ExecuteRpc(new Hashtable { { (byte)0, 110 }, { (byte)5, (byte)0 }, { (byte)4, new object[] { Far, Quaternion.identity } } }, cheater);
         Assert.Equal(0, Ran("PhysGrabObject.SetPositionRPC"));
         Assert.NotEqual(Far, vase.transform.position);
+        Assert.False(LoggedLine("Unreadable RPC"));
         Assert.Equal(1, Ran("NetworkManager.KickPlayer"));
         PhotonNetwork.ExecuteRpc(new Hashtable { { (byte)0, 4322 }, { (byte)3, "SetPositionRPC" } }, cheater);
         Assert.False(LoggedLine("for view 4322"));

@@ -45,4 +45,11 @@ public class LoadTests : PluginTest
                              "AntiItemTeleport (tamsin). Remove them - running both leaves two mods fighting over the same lobby state." },
                      Logged);
     }
+
+    [Fact]
+    public void OverloadsWithTheSameCountAreLookedUpApart()
+    {
+        Assert.Equal(typeof(int), Core.Reflect.Method(typeof(Math), "Abs", new[] { typeof(int) }).ReturnType);
+        Assert.Equal(typeof(double), Core.Reflect.Method(typeof(Math), "Abs", new[] { typeof(double) }).ReturnType);
+    }
 }

@@ -43,9 +43,10 @@ internal static class Reflect
         // A null parameter list counts as -1, keeping "any overload" apart from an explicit empty
         // list of 0 parameters.
         var count = parameters?.Length ?? -1;
-        // Only the parameter count enters the key, so two overloads with the same count share one
-        // cache slot.
-        var key = type.FullName + "::" + name + "/" + count;
+        // The parameter types enter the key too, so two overloads with the same count keep
+        // their own cache slots.
+        var key = type.FullName + "::" + name + "/" + count
+            + (parameters == null ? "" : "(" + string.Join(",", (IEnumerable<Type>)parameters) + ")");
         if (MethodCache.TryGetValue(key, out var cached)) return cached;
 
         MethodInfo method = null;

@@ -32,7 +32,7 @@ namespace RepoLateJoin.Guard
         }
 
         /// <summary>
-        /// Photon's RPC hashtable keys: view id, method name, and the short index that replaces the
+        /// Photon's RPC hashtable keys: view id, method name, and the byte index that replaces the
         /// name when the method is in the RPC list.
         /// </summary>
         private static readonly object KeyViewId = (byte)0;
@@ -151,11 +151,11 @@ namespace RepoLateJoin.Guard
 
         internal static string MethodName(Hashtable rpcData)
         {
-            if (rpcData.ContainsKey(KeyRpcIndex)) // short index into PhotonServerSettings.RpcList (NetworkingPeer.ExecuteRpc)
+            if (rpcData.ContainsKey(KeyRpcIndex)) // byte index into PhotonServerSettings.RpcList (NetworkingPeer.ExecuteRpc)
             {
-                // The index arrives as a short; an index out of the list's range gives a null
+                // The index arrives boxed as a byte; an index out of the list's range gives a null
                 // name, which ShouldDrop then passes on.
-                int index = (short)rpcData[KeyRpcIndex];
+                int index = System.Convert.ToInt32(rpcData[KeyRpcIndex]);
                 List<string> list = PhotonNetwork.PhotonServerSettings.RpcList;
                 return index >= 0 && index < list.Count ? list[index] : null;
             }

@@ -241,7 +241,7 @@ namespace Photon.Pun
 
             if (rpcData.ContainsKey((byte)5))
             {
-                int index = (short)rpcData[(byte)5];
+                int index = (byte)rpcData[(byte)5];
                 name = index >= 0 && index < PhotonServerSettings.RpcList.Count ? PhotonServerSettings.RpcList[index] : null;
             }
             object[] args = rpcData[(byte)4] as object[] ?? new object[0];
