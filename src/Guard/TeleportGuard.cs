@@ -141,10 +141,9 @@ namespace RepoLateJoin.Guard
             // Teleports this mod starts between Enter and Leave are always allowed.
             if (!Active || !HostInGame || InLocalTeleport) return true;
             // A call made outside RPC dispatch is the host's own.
-            bool current = RpcContext.Available && !RpcContext.InDispatch;
             // When the RPC context is unavailable the call is blocked and reported against
             // RpcContext.Sender.
-            if (current) return true;
+            if (RpcContext.Available && !RpcContext.InDispatch) return true;
             Handle(target.gameObject, RpcContext.Sender);
             return false;
         }

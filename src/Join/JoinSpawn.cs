@@ -199,7 +199,7 @@ namespace RepoLateJoin.Join
             float radius = 0.4f;
             float height = 1.8f;
             // The game's own hit mask, widened with the stand collider's mask when one exists.
-            int mask = (int)SemiFunc.LayerMaskGetShouldHits();
+            int mask = SemiFunc.LayerMaskGetShouldHits();
             var stand = PlayerCollisionStand.instance;
             var body = stand != null ? stand.GetComponent<CapsuleCollider>() : null;
             if (body != null)

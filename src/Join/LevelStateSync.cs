@@ -138,9 +138,7 @@ namespace RepoLateJoin.Join
             // alone. The types are named, and resolved by name when the part runs.
             foreach ((string type, string rpc, string skip) in StateObjects)
             {
-                // Per-iteration copies, so each lambda captures its own type, RPC and skip values.
-                string t = type, r = rpc, s = skip;
-                parts.Add((t, target => SendObjectStates(target, t, r, s)));
+                parts.Add((type, target => SendObjectStates(target, type, rpc, skip)));
             }
 
             // BIRTHDAY BALLOONS: the placement list, then every balloon still floating.
@@ -439,10 +437,8 @@ namespace RepoLateJoin.Join
             {
                 List<int> placements = Reflect.Get(BalloonPlacementsField, boy,
                     (List<int>)null);
-                // The cast to object keeps the int array as a single RPC argument instead of
-                // expanding it as params.
                 if (placements != null && Rpc(boy, "SyncBalloonPlacementsRPC", target,
-                    (object)placements.ToArray()))
+                    placements.ToArray()))
                 {
                     sent++;
                 }

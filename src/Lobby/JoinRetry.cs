@@ -26,8 +26,8 @@ namespace RepoLateJoin.Lobby
             // _givingUp is set while the failure is passed on to the game, so that call goes
             // straight through instead of starting another retry.
             if (_givingUp || connect == null || Join.JoinQueue.Runner == null) return true;
-            if ((int)code != ErrorCode.GameClosed
-                && (int)code != ErrorCode.GameFull) return true;
+            if (code != ErrorCode.GameClosed
+                && code != ErrorCode.GameFull) return true;
             if (!CanRetry()) return true;
 
             // After the last try the counter resets, so a later join starts with a full set of

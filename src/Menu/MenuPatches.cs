@@ -240,9 +240,9 @@ namespace RepoLateJoin.Menu
                 _shadow.normal.textColor = new Color(0f, 0f, 0f, 0.7f);
             }
 
-            var corner = (ModConfig.Corner)(ModConfig.InfoPosition != null
-                ? (int)ModConfig.InfoPosition.Value
-                : 0);
+            var corner = ModConfig.InfoPosition != null
+                ? ModConfig.InfoPosition.Value
+                : ModConfig.Corner.TopLeft;
             bool right = corner == ModConfig.Corner.TopRight || corner == ModConfig.Corner.BottomRight;
             bool bottom = corner == ModConfig.Corner.BottomLeft || corner == ModConfig.Corner.BottomRight;
 

@@ -115,12 +115,11 @@ internal static class SteamIdWaitPatch
     {
         // A method that cannot be found is dropped from the list, so the other targets are still
         // patched.
-        var grabber = Core.Reflect.Method(typeof(PhysGrabber), "LateStart");
-        var tumble = Core.Reflect.Method(typeof(PlayerTumble), "Setup");
-        var head = Core.Reflect.Method(typeof(PlayerDeathHead), "Setup");
-        foreach (var m in new[] {
-            (System.Reflection.MethodBase)Core.Reflect.Method(typeof(PlayerAvatar), "LateStart"),
-            grabber, tumble, head })
+        foreach (var m in new System.Reflection.MethodBase[] {
+            Core.Reflect.Method(typeof(PlayerAvatar), "LateStart"),
+            Core.Reflect.Method(typeof(PhysGrabber), "LateStart"),
+            Core.Reflect.Method(typeof(PlayerTumble), "Setup"),
+            Core.Reflect.Method(typeof(PlayerDeathHead), "Setup") })
         {
             if (m != null)
             {
