@@ -116,7 +116,7 @@ internal static class HostReports
         // Only the master answers a ping, and only to the sender.
         if (kind == Ping && PhotonNetwork.IsMasterClient)
         {
-            Send(new object[] { Pong, "2.8.0" },
+            Send(new object[] { Pong, Plugin.Version },
                 new RaiseEventOptions { TargetActors = new[] { e.Sender } });
         }
     }

@@ -86,7 +86,7 @@ namespace RepoLateJoin.Join
             {
                 // Payload layout is tag, version, late-join enabled; OnEvent rejects anything with
                 // fewer than three fields or a different tag.
-                return PhotonNetwork.RaiseEvent(Event, new object[] { Tag, "2.8.0", ModConfig.On }, options, SendOptions.SendReliable);
+                return PhotonNetwork.RaiseEvent(Event, new object[] { Tag, Plugin.Version, ModConfig.On }, options, SendOptions.SendReliable);
             }
             catch (Exception e)
             {

@@ -147,7 +147,7 @@ namespace RepoLateJoin.Lobby
 
                 object value;
                 // A missing key leaves value null, which counts as incorrect and gets written.
-                room.CustomProperties.TryGetValue("curScn", out value);
+                room.CustomProperties.TryGetValue(Join.Handshake.SceneKey, out value);
 
                 bool correct = value is string current && current == scene;
                 // With force the property is written even when correct, so the room holds our
@@ -156,7 +156,7 @@ namespace RepoLateJoin.Lobby
                     return;
 
                 room.SetCustomProperties(
-                    new ExitGames.Client.Photon.Hashtable { { "curScn", scene } });
+                    new ExitGames.Client.Photon.Hashtable { { Join.Handshake.SceneKey, scene } });
 
                 if (correct)
                     Log.Debug("Re-wrote the room scene property '" + scene + "' before opening.");
@@ -276,7 +276,7 @@ namespace RepoLateJoin.Lobby
                 // A non-empty server_name means Public; no name but visible means Matchmaking;
                 // neither gives no answer.
                 GameManager.LobbyTypes? fromRoom =
-                    room.CustomProperties.TryGetValue("server_name", out mode) && mode is string lobbyName && lobbyName.Length > 0
+                    room.CustomProperties.TryGetValue(RoomName.Key, out mode) && mode is string lobbyName && lobbyName.Length > 0
                         ? GameManager.LobbyTypes.Public
                         : room.IsVisible
                             ? GameManager.LobbyTypes.Matchmaking

@@ -10,7 +10,7 @@ namespace RepoLateJoin.Lobby
     /// </summary>
     internal static class RoomName
     {
-        private const string Key = "server_name";
+        internal const string Key = "server_name";
         private static readonly FieldInfo TextField = Reflect.Field(typeof(MenuTextInput), "textCurrent");
         private static string _typed;
         private static string _created;

@@ -304,7 +304,7 @@ namespace RepoLateJoin.Menu
             try
             {
                 // Any failure reading the property falls back to the room's own name.
-                if (room.CustomProperties.TryGetValue("server_name", out var value))
+                if (room.CustomProperties.TryGetValue(Lobby.RoomName.Key, out var value))
                 {
                     var text = value as string;
                     if (!string.IsNullOrEmpty(text)) return text;
