@@ -130,13 +130,13 @@ namespace RepoLateJoin.Join
             if (player == null || !PhotonNetwork.IsMasterClient || RoundDirector.instance == null) return;
             try
             {
-                Dictionary<int, ExtractionPoint.State> span = new Dictionary<int, ExtractionPoint.State>();
+                Dictionary<int, ExtractionPoint.State> states = new Dictionary<int, ExtractionPoint.State>();
                 foreach (ExtractionPoint point in Points())
                 {
                     PhotonView pv = ViewOf(point);
-                    if (pv != null && pv.ViewID != 0) span[pv.ViewID] = StateOf(point);
+                    if (pv != null && pv.ViewID != 0) states[pv.ViewID] = StateOf(point);
                 }
-                AtEntry[player.ActorNumber] = span;
+                AtEntry[player.ActorNumber] = states;
                 // Remembered separately so an all-done signal reaches the joiner only if the round
                 // was already finished when they entered.
                 if (Reflect.Get(AllCompletedField, RoundDirector.instance, false)) AllDoneAtEntry.Add(player.ActorNumber);
@@ -273,8 +273,8 @@ namespace RepoLateJoin.Join
 
         private static ExtractionPoint.State EntryState(Photon.Realtime.Player target, PhotonView view)
         {
-            if (!AtEntry.TryGetValue(target.ActorNumber, out Dictionary<int, ExtractionPoint.State> span)
-                || !span.TryGetValue(view.ViewID, out ExtractionPoint.State state))
+            if (!AtEntry.TryGetValue(target.ActorNumber, out Dictionary<int, ExtractionPoint.State> states)
+                || !states.TryGetValue(view.ViewID, out ExtractionPoint.State state))
                 return ExtractionPoint.State.None;
             return state;
         }

@@ -4,7 +4,7 @@ using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using RepoLateJoin.Core;
-using UnityArea = UnityEngine;
+using UnityEngine;
 
 namespace RepoLateJoin.Join
 {
@@ -51,7 +51,7 @@ namespace RepoLateJoin.Join
             }
             if (Send(new RaiseEventOptions { Receivers = ReceiverGroup.Others }))
             {
-                _greetedAt = UnityArea.Time.unscaledTime;
+                _greetedAt = Time.unscaledTime;
                 Log.Debug("Asked the host whether it runs RepoLateJoin.");
             }
         }
@@ -67,9 +67,9 @@ namespace RepoLateJoin.Join
             {
                 // The clock restarts while the message queue is paused, so time spent loading does
                 // not use up the reply window.
-                _greetedAt = UnityArea.Time.unscaledTime;
+                _greetedAt = Time.unscaledTime;
             }
-            if (UnityArea.Time.unscaledTime - _greetedAt < ReplyTimeout)
+            if (Time.unscaledTime - _greetedAt < ReplyTimeout)
             {
                 return;
             }

@@ -206,7 +206,7 @@ namespace RepoLateJoin.Join
 
             try
             {
-                int restored = 0, waiting = 0, lamps = 0;
+                int restored = 0, waiting = 0, switched = 0;
                 Dictionary<int, RoomVolume[]> roomChildren = new Dictionary<int, RoomVolume[]>();
                 Dictionary<int, ValuablePropSwitch[]> switchChildren = new Dictionary<int, ValuablePropSwitch[]>();
 
@@ -268,12 +268,12 @@ namespace RepoLateJoin.Join
                             prop.ValuableParent.SetActive(!on);
                         }
 
-                        lamps++;
+                        switched++;
                     }
                 }
 
                 Log.Debug("Applied the host's level snapshot: " + restored + " explored room(s) ("
-                    + waiting + " more once their map cover exists), " + lamps + " prop switch(es).");
+                    + waiting + " more once their map cover exists), " + switched + " prop switch(es).");
             }
             catch (Exception ex)
             {

@@ -70,7 +70,7 @@ namespace RepoLateJoin.Join
         /// <summary>
         /// Built once on first access to Parts and reused for every later joiner.
         /// </summary>
-        private static (string Type, Func<Player, int> Send)[] _parts;
+        private static (string Name, Func<Player, int> Send)[] _parts;
 
         internal static void Clear()
         {
@@ -105,7 +105,7 @@ namespace RepoLateJoin.Join
             get { return _parts ?? (_parts = BuildParts()); }
         }
 
-        private static (string Type, Func<Player, int> Send)[] BuildParts()
+        private static (string Name, Func<Player, int> Send)[] BuildParts()
         {
             // The order here is the send order, and prop switches go first.
             List<(string, Func<Player, int>)> parts = new List<(string, Func<Player, int>)>

@@ -272,11 +272,11 @@ namespace RepoLateJoin.Lobby
             Room room = PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom : null;
             if (room != null)
             {
-                object mode;
+                object serverName;
                 // A non-empty server_name means Public; no name but visible means Matchmaking;
                 // neither gives no answer.
                 GameManager.LobbyTypes? fromRoom =
-                    room.CustomProperties.TryGetValue(RoomName.Key, out mode) && mode is string lobbyName && lobbyName.Length > 0
+                    room.CustomProperties.TryGetValue(RoomName.Key, out serverName) && serverName is string lobbyName && lobbyName.Length > 0
                         ? GameManager.LobbyTypes.Public
                         : room.IsVisible
                             ? GameManager.LobbyTypes.Matchmaking

@@ -250,10 +250,8 @@ namespace RepoLateJoin.Menu
 
             if (showJoins)
             {
-                foreach (var pair in Join.JoinStatus.Current())
+                foreach (var (name, phase) in Join.JoinStatus.Current())
                 {
-                    var name = pair.Item1;
-                    var phase = pair.Item2;
                     Lines.Add(name + ": " + Paint(phase.ToString(), PhaseColor(phase)));
                 }
             }
