@@ -55,7 +55,7 @@ public class GuardTests : PluginTest
 
     private static int Ran(string method) => Calls.Count(method);
 
-    /// <summary>Job 17: a client's SetPositionRPC, by name or by index, is dropped, reported with the lobby name and kicked once per room.</summary>
+    /// <summary>A client's SetPositionRPC, by name or by index, is dropped, reported with the lobby name and kicked once per room.</summary>
     [Fact]
     public void TeleportFromClientIsDroppedReportedAndKickedOncePerRoom()
     {
@@ -89,7 +89,7 @@ public class GuardTests : PluginTest
         Assert.Equal(2, Ran("NetworkManager.KickPlayer"));
     }
 
-    /// <summary>Job 17: the reported name is the lobby member's (with a differing claim) or unverified; Kick Teleporters off kicks nobody.</summary>
+    /// <summary>The reported name is the lobby member's (with a differing claim) or unverified; Kick Teleporters off kicks nobody.</summary>
     [Fact]
     public void TeleportReportNamesTheSenderAndKickCanBeTurnedOff()
     {
@@ -110,7 +110,7 @@ public class GuardTests : PluginTest
         Assert.Equal(0, Ran("PhysGrabObject.SetPositionRPC"));
     }
 
-    /// <summary>Job 17: SetPositionRPC inside another player's RPC is refused, inside Teleport it runs, and outside any dispatch it runs.</summary>
+    /// <summary>SetPositionRPC inside another player's RPC is refused, inside Teleport it runs, and outside any dispatch it runs.</summary>
     [Fact]
     public void SetPositionInsideAnotherPlayersRpcIsRefusedButTeleportRuns()
     {
@@ -133,7 +133,7 @@ public class GuardTests : PluginTest
         Assert.Equal(Vector3.zero, vase.transform.position);
     }
 
-    /// <summary>Job 17: in the menu nothing is dropped; a slow mouth's part, a shop mine and a tumbling player are dropped unreported.</summary>
+    /// <summary>In the menu nothing is dropped; a slow mouth's part, a shop mine and a tumbling player are dropped unreported.</summary>
     [Fact]
     public void TeleportPassesInMenuAndRedundantMovesAreDroppedSilently()
     {
@@ -165,7 +165,7 @@ public class GuardTests : PluginTest
         Assert.Empty(Reports());
     }
 
-    /// <summary>Job 17: creating a room, either way, publishes the user ids.</summary>
+    /// <summary>Creating a room, either way, publishes the user ids.</summary>
     [Fact]
     public void CreatingARoomPublishesUserIds()
     {
@@ -177,7 +177,7 @@ public class GuardTests : PluginTest
         Assert.True(joinOrCreate.RoomOptions.PublishUserId);
     }
 
-    /// <summary>Job 18: an undeclared RPC is dropped and logged once per name; a declared one runs; an unknown view passes.</summary>
+    /// <summary>An undeclared RPC is dropped and logged once per name; a declared one runs; an unknown view passes.</summary>
     [Fact]
     public void ForeignRpcIsDroppedOnceLoggedDeclaredRunsUnknownViewPasses()
     {
@@ -198,7 +198,7 @@ public class GuardTests : PluginTest
         Assert.DoesNotContain(Logged, l => l.Contains("Ignored RPC 'GuardsLostRPC'"));
     }
 
-    /// <summary>Job 19: a kick event from anyone but the master is refused and reported; the master's kick and other codes run.</summary>
+    /// <summary>A kick event from anyone but the master is refused and reported; the master's kick and other codes run.</summary>
     [Fact]
     public void FakeKickIsRefusedOnlyFromNonMaster()
     {
@@ -215,7 +215,7 @@ public class GuardTests : PluginTest
         Assert.Equal(before + 2, Ran("NetworkManager.OnEventReceivedCustom"));
     }
 
-    /// <summary>Job 20: repeats within a second log once, the next line counts them, each written line is shared; a ping is answered to its sender.</summary>
+    /// <summary>Repeats within a second log once, the next line counts them, each written line is shared; a ping is answered to its sender.</summary>
     [Fact]
     public void HostReportsThrottleShareAndAnswerPing()
     {
@@ -239,7 +239,7 @@ public class GuardTests : PluginTest
         Assert.Equal(new object[] { (byte)2, "2.8.0" }, (object[])pong.Content);
     }
 
-    /// <summary>Job 20: a client logs the master's reports as [Host], nobody else's, and answers no ping.</summary>
+    /// <summary>A client logs the master's reports as [Host], nobody else's, and answers no ping.</summary>
     [Fact]
     public void ClientShowsOnlyTheMastersReports()
     {
@@ -252,7 +252,7 @@ public class GuardTests : PluginTest
         Assert.Empty(Reports());
     }
 
-    /// <summary>Job 21: the host starts only an existing, unlocked, idle point; a client always runs the game's handler.</summary>
+    /// <summary>The host starts only an existing, unlocked, idle point; a client always runs the game's handler.</summary>
     [Fact]
     public void ExtractionRequestsStartOnlyIdleUnlockedPointsOnHost()
     {
@@ -275,7 +275,7 @@ public class GuardTests : PluginTest
         Assert.Equal(1, Ran("RoundDirector.ExtractionPointActivate"));
     }
 
-    /// <summary>Job 25: long, broken, tagged or flooding messages from a client are dropped and reported, the screen redrawn later, at most every 10 s.</summary>
+    /// <summary>Long, broken, tagged or flooding messages from a client are dropped and reported, the screen redrawn later, at most every 10 s.</summary>
     [Fact]
     public void TruckScreenMessagesAreFilteredAndTheScreenRedrawn()
     {
@@ -311,7 +311,7 @@ public class GuardTests : PluginTest
         Assert.Equal(4, Redraws().Count);
     }
 
-    /// <summary>Job 25: NextLineRPC with a page, line or index out of range is skipped.</summary>
+    /// <summary>NextLineRPC with a page, line or index out of range is skipped.</summary>
     [Fact]
     public void TruckScreenLineOutOfRangeIsSkipped()
     {
@@ -334,7 +334,7 @@ public class GuardTests : PluginTest
         Assert.Equal(1, Ran("TruckScreenText.NextLineRPC"));
     }
 
-    /// <summary>Job 25: grab reports for another's grabber or a view without one are refused and reported; the sender's own run.</summary>
+    /// <summary>Grab reports for another's grabber or a view without one are refused and reported; the sender's own run.</summary>
     [Fact]
     public void GrabReportsForOthersHandsAreRefused()
     {
@@ -360,7 +360,7 @@ public class GuardTests : PluginTest
         Assert.Equal(2, Reports().Count);
     }
 
-    /// <summary>Job 24: a joiner of this level without the mod has equip requests held back with one line; with the mod, or from the start, they run.</summary>
+    /// <summary>A joiner of this level without the mod has equip requests held back with one line; with the mod, or from the start, they run.</summary>
     [Fact]
     public void EquipRequestsOfSlotlessJoinersAreHeldBack()
     {
@@ -381,7 +381,7 @@ public class GuardTests : PluginTest
         Assert.Equal(2, Ran("ItemEquippable.RPC_RequestEquip"));
     }
 
-    /// <summary>Job 24: a client refuses Equipped for an item in its own inventory; state 2 and UpdateLevel register skipped HUD slots.</summary>
+    /// <summary>A client refuses Equipped for an item in its own inventory; state 2 and UpdateLevel register skipped HUD slots.</summary>
     [Fact]
     public void ClientRefusesEquippedForOwnItemAndRegistersSkippedSlots()
     {

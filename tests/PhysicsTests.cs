@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RepoLateJoin.Tests;
 
-public class PhysicsJobTests : PluginTest
+public class PhysicsTests : PluginTest
 {
     private static readonly Vector3 Truck = new Vector3(0f, 5f, -30f);
     private static readonly Vector3 Given = new Vector3(10f, 0f, 10f);
@@ -103,7 +103,7 @@ public class PhysicsJobTests : PluginTest
         return item;
     }
 
-    /// <summary>Job 11: a joiner's first spawn lands 1.5 m in front of the host, facing the host; a re-spawn is blocked.</summary>
+    /// <summary>A joiner's first spawn lands 1.5 m in front of the host, facing the host; a re-spawn is blocked.</summary>
     [Fact]
     public void FirstSpawnGoesBesideHostAndRespawnIsBlocked()
     {
@@ -121,7 +121,7 @@ public class PhysicsJobTests : PluginTest
         Assert.True(LoggedLine("Blocked a re-spawn"));
     }
 
-    /// <summary>Job 11: a wall, a pit below or beside, a drop beside, an obstacle, an extraction room or the host's own spot rule the only candidate out.</summary>
+    /// <summary>A wall, a pit below or beside, a drop beside, an obstacle, an extraction room or the host's own spot rule the only candidate out.</summary>
     [Fact]
     public void UnsafeCandidatesLeaveTheGamesPosition()
     {
@@ -147,7 +147,7 @@ public class PhysicsJobTests : PluginTest
         Assert.True(LoggedLine("No safe spot near"));
     }
 
-    /// <summary>Job 11: with JoinSpawn = Truck the game's own spot is tried first and set on the floor.</summary>
+    /// <summary>With JoinSpawn = Truck the game's own spot is tried first and set on the floor.</summary>
     [Fact]
     public void TruckSpawnStartsAtTheGamesSpot()
     {
@@ -159,7 +159,7 @@ public class PhysicsJobTests : PluginTest
         Assert.True(LoggedLine("by the truck"));
     }
 
-    /// <summary>Job 11: on a client, or with the plug-in off, Spawn keeps the game's position.</summary>
+    /// <summary>On a client, or with the plug-in off, Spawn keeps the game's position.</summary>
     [Fact]
     public void SpawnUntouchedOnClientOrWhenOff()
     {
@@ -173,7 +173,7 @@ public class PhysicsJobTests : PluginTest
         }
     }
 
-    /// <summary>Job 22: carts and vehicles in a pit, or below one with nothing between, go to the truck; covered or kinematic ones stay.</summary>
+    /// <summary>Carts and vehicles in a pit, or below one with nothing between, go to the truck; covered or kinematic ones stay.</summary>
     [Fact]
     public void CartsInOrBelowDeathPitsAreRescued()
     {
@@ -200,7 +200,7 @@ public class PhysicsJobTests : PluginTest
         Assert.True(SentLine("[Rescued] Cart -> truck"));
     }
 
-    /// <summary>Job 22: DestroyObject moves a cart or vehicle to the truck and destroys anything else.</summary>
+    /// <summary>DestroyObject moves a cart or vehicle to the truck and destroys anything else.</summary>
     [Fact]
     public void DestroyObjectSavesCartsAndVehicles()
     {
@@ -218,7 +218,7 @@ public class PhysicsJobTests : PluginTest
         Assert.Equal(1, Calls.Count("PhysGrabObjectImpactDetector.DestroyObject"));
     }
 
-    /// <summary>Job 22: with Rescue Carts off, or in the shop, a cart in a pit stays and DestroyObject destroys.</summary>
+    /// <summary>With Rescue Carts off, or in the shop, a cart in a pit stays and DestroyObject destroys.</summary>
     [Fact]
     public void NoCartRescueInShopOrWhenOff()
     {
@@ -237,7 +237,7 @@ public class PhysicsJobTests : PluginTest
         }
     }
 
-    /// <summary>Job 22: a valuable below y -50 goes to the truck on its Update; one above, a non-valuable, or any while the level is not ready, stays.</summary>
+    /// <summary>A valuable below y -50 goes to the truck on its Update; one above, a non-valuable, or any while the level is not ready, stays.</summary>
     [Fact]
     public void ValuablesInTheVoidAreRescued()
     {
@@ -258,7 +258,7 @@ public class PhysicsJobTests : PluginTest
         Near(new Vector3(0f, -60f, 5f), late.transform.position);
     }
 
-    /// <summary>Job 23: half a second after a player leaves, their equipped items are unequipped, moved to the truck (or beside the host) and their slots cleared.</summary>
+    /// <summary>Half a second after a player leaves, their equipped items are unequipped, moved to the truck (or beside the host) and their slots cleared.</summary>
     [Fact]
     public void LeaversItemsGoToTheTruck()
     {
@@ -295,7 +295,7 @@ public class PhysicsJobTests : PluginTest
         Assert.True(LoggedLine("[Rescued] Item Gun, Item Drone -> host (owner left)"));
     }
 
-    /// <summary>Job 23: with Return Leaver Items off, in the shop or arena, or on a client, a leaver's items stay.</summary>
+    /// <summary>With Return Leaver Items off, in the shop or arena, or on a client, a leaver's items stay.</summary>
     [Fact]
     public void LeaversItemsStayWhereNotReturned()
     {
