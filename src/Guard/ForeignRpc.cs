@@ -24,15 +24,10 @@ internal static class ForeignRpc
     /// <returns>True to drop the RPC.</returns>
     internal static bool Drop(ExitGames.Client.Photon.Hashtable rpcData)
     {
-        int viewId;
         // Key 0 holds the view id; missing data or a non-int id lets the RPC through.
-        if (rpcData == null || !(rpcData[(byte)0] is int))
+        if (rpcData == null || !(rpcData[(byte)0] is int viewId))
         {
             return false;
-        }
-        else
-        {
-            viewId = (int)rpcData[(byte)0];
         }
 
         string method = TeleportGuard.MethodName(rpcData);

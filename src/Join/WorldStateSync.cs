@@ -243,10 +243,9 @@ internal static class WorldStateSync
                 continue;
             }
 
-            object stateBox = ItemStateField?.GetValue(item);
             // States that cannot be read, and Idle items, are skipped; only items in another state
             // are replayed.
-            if (!(stateBox is ItemEquippable.ItemState state) || state == ItemEquippable.ItemState.Idle)
+            if (!(ItemStateField?.GetValue(item) is ItemEquippable.ItemState state) || state == ItemEquippable.ItemState.Idle)
             {
                 continue;
             }

@@ -15,10 +15,9 @@ namespace RepoLateJoin.Lobby
         {
             // With the cap disabled nothing is written, so the game's own limit stays.
             if (!ModConfig.MaxPlayersEnabled.Value || GameManager.instance == null) return;
-            int value = ModConfig.MaxPlayers.Value;
             try
             {
-                GameManager.instance.SetMaxPlayers(value);
+                GameManager.instance.SetMaxPlayers(ModConfig.MaxPlayers.Value);
                 // Logs the value the game kept, which may differ from the configured one.
                 Log.Debug("Max players set to " + GameManager.instance.maxPlayers + ".");
             }
