@@ -46,7 +46,7 @@ namespace Photon.Pun
                 text += " -> " + (Target != null ? "#" + Target.ActorNumber
                     : RpcTarget?.ToString() ?? (TargetActors != null ? "#" + string.Join(",#", TargetActors) : Receivers.ToString()));
             if (Caching != EventCaching.DoNotCache) text += " " + Caching;
-            object shown = (object)Args ?? Content;
+            object shown = Args ?? Content;
             return shown != null ? text + " " + Show(shown) : text;
         }
 
